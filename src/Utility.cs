@@ -63,6 +63,7 @@ namespace Obneza
                     // comparison, so the chosen runtime depends on subkey ordering.
                     RegistryKey newestKey = rsk.OpenSubKey(verKeys.First());
                     object javaPath = newestKey.GetValue("JavaHome");
+                    newestKey.Close();
                     if(javaPath!=null)
                     {
                         // JavaHome is stored without the bin folder, so the javaw.exe path is
@@ -72,6 +73,7 @@ namespace Obneza
                         Trace.TraceInformation("++搜索到Java路径：" + Properties.Settings.Default.javaPath);
                         Show("已发现JRE/JDK的安装，javaw.exe路径在" + Properties.Settings.Default.javaPath + "。"
                             , "JavaFound", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                        rsk.Close();
                         return;
                     }
                     else
@@ -83,6 +85,7 @@ namespace Obneza
                              , "BadJavaInformation", MessageBoxButtons.OK, MessageBoxIcon.Stop);
                     }                   
                 }
+                rsk?.Close();
             }
             // Reached only when no location yielded a JavaHome value; the saved setting is left
             // unchanged.
@@ -116,8 +119,9 @@ namespace Obneza
                 request.Abort();
                 return retString;
             }
-            catch (Exception)
+            catch (Exception exp)
             {
+                (exp as WebException)?.Response?.Close();
                 // Any failure, including the 10 second timeout, returns an empty string, which
                 // callers cannot tell apart from an empty body.
                 return "";
@@ -169,7 +173,9 @@ namespace Obneza
                     return "#ERR+" + (int)myResponse.StatusCode + responseErr;
                 }
 
-                return "#ERR+" + (int)myResponse.StatusCode;
+                int statusCode = (int)myResponse.StatusCode;
+                myResponse.Close();
+                return "#ERR+" + statusCode;
             }
             catch(Exception exc)
             {

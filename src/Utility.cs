@@ -19,7 +19,7 @@ namespace Obneza
              *RAM检测与分配代码
              *
              */
-            long video_ram = 0;
+            long freeMem = 0;
             try
             {
                 ManagementClass mc = new ManagementClass("Win32_PerfFormattedData_PerfOS_Memory");
@@ -28,7 +28,7 @@ namespace Obneza
                 {
                     // Sums AvailableMBytes over every instance returned; the value is in
                     // megabytes, so 3500 available gives 3500 before the cap.
-                    video_ram += long.Parse(mo.Properties["AvailableMBytes"].Value.ToString());
+                    freeMem += long.Parse(mo.Properties["AvailableMBytes"].Value.ToString());
                 }
                 moc.Dispose();
                 mc.Dispose();
@@ -41,7 +41,7 @@ namespace Obneza
 
             // Result is capped at 2048, so any machine with more free memory reports exactly 2048;
             // if the WMI query fails, 0 is returned.
-            return video_ram > 2048 ? 2048 : video_ram;
+            return freeMem > 2048 ? 2048 : freeMem;
         }
 
         public static void InitJavaPath()

@@ -61,9 +61,9 @@ namespace Obneza
                     string[] verKeys = rsk.GetSubKeyNames();
                     // Takes the first subkey name as listed by the registry, not a version
                     // comparison, so the chosen runtime depends on subkey ordering.
-                    RegistryKey newestKey = rsk.OpenSubKey(verKeys.First());
-                    object javaPath = newestKey.GetValue("JavaHome");
-                    newestKey.Close();
+                    RegistryKey verKey = rsk.OpenSubKey(verKeys.First());
+                    object javaPath = verKey.GetValue("JavaHome");
+                    verKey.Close();
                     if(javaPath!=null)
                     {
                         // JavaHome is stored without the bin folder, so the javaw.exe path is
